@@ -6,6 +6,25 @@ using System.Text;
 
 namespace PBZ
 {
+    public static class App
+    {
+        [STAThread]
+        public static void Main(string[] args) { new System.Windows.Application().Run(new MainWindow(args.Contains("--preview"))); }
+    }
+
+    public static class AppPaths
+    {
+        public static readonly string Root = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
+        public static readonly string Logs = System.IO.Path.Combine(Root, "logs");
+        private static readonly object gate = new object();
+        /// <summary>Logging must never take a feature down, so every failure here is swallowed.</summary>
+        public static void Log(string line)
+        {
+            try { lock (gate) { System.IO.Directory.CreateDirectory(Logs); System.IO.File.AppendAllText(System.IO.Path.Combine(Logs, DateTime.Now.ToString("yyyy-MM-dd") + ".log"), DateTime.Now.ToString("HH:mm:ss.fff ") + line + Environment.NewLine, Encoding.UTF8); } }
+            catch { }
+        }
+    }
+
     /// <summary>
     /// 外观 + 样板控件。
     /// 调色盘：bg #111416 / panel #191E21 / line #30383C / text #EDEBE5 /
