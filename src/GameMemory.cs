@@ -65,8 +65,7 @@ namespace PBZ
         /// </summary>
         long Scan(long start, int size, string signature)
         {
-            var parts = signature.Split(' ');
-            var pattern = parts.Select(x => x == "??" ? -1 : Convert.ToInt32(x, 16)).ToArray();
+            var pattern = signature.Split(' ').Select(x => x == "??" ? -1 : Convert.ToInt32(x, 16)).ToArray();
             const int block = 1 << 20;
             for (long at = start; at < start + size; at += block)
             {
@@ -91,7 +90,6 @@ namespace PBZ
         /// <summary>Null unless every byte was read, as ReadProcessMemory fails on unmapped memory.</summary>
         public byte[] Read(long address, int count)
         {
-            if (count < 0) return null;
             if (read != null) { var r = read(address, count); return r != null && r.Length == count ? r : null; }
             if (handle == IntPtr.Zero) return null;
             var buffer = new byte[count];

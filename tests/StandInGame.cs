@@ -60,7 +60,7 @@ namespace PBZ.Tests
         public Feature FeatureNamed(string name) => Features.Single(f => f.Name == name);
 
         /// <summary>Regions are spaced apart, so a read that leaves one hits unmapped memory.</summary>
-        public long Alloc(int size)
+        long Alloc(int size)
         {
             long at = next;
             regions[at] = new byte[size];
