@@ -396,7 +396,7 @@ public sealed class MainWindow : Window {
         if(runtime==null||!feature.Active||feature.RecoveryRequired){MessageBox.Show("请先确保对应速度功能已开启且没有待恢复操作。",feature.Name);return;}
         // The runtime reports the factor as an invariant-culture string, matching the format used
         // for display.
-        double current=double.Parse((string)runtime.Call("PlayerSpeedFactor",feature.Id),CultureInfo.InvariantCulture);
+        double current;try{current=double.Parse((string)runtime.Call("PlayerSpeedFactor",feature.Id),CultureInfo.InvariantCulture);}catch(Exception error){MessageBox.Show(error.Message,"暂不能读取倍率");return;}
         var window=new System.Windows.Window{Title=feature.Name,Owner=this,Width=465,Height=360,ResizeMode=ResizeMode.NoResize,WindowStartupLocation=WindowStartupLocation.CenterOwner,Background=Theme.Background,Foreground=Theme.Text,FontFamily=FontFamily};
         var panel=new System.Windows.Controls.StackPanel{Margin=new Thickness(24)};window.Content=panel;
         panel.Children.Add(Theme.Label(feature.Name,20,Theme.Text));
