@@ -207,12 +207,12 @@ namespace PBZ
                     list.Add(new NameNeedle{Bytes=raw,Number=number,Name=wantedName});
                 }
             };
-            foreach (string key2 in wanted.Keys)
+            foreach (string objectName in wanted.Keys)
             {
-                needle(key2, 0, key2);
-                int x = key2.LastIndexOf('_');
+                needle(objectName, 0, objectName);
+                int x = objectName.LastIndexOf('_');
                 uint index;
-                string value = key2.Length > x + 1 ? key2.Substring(x + 1) : "";
+                string value = objectName.Length > x + 1 ? objectName.Substring(x + 1) : "";
                 // A trailing "_N" is also tried as base name plus number N + 1, because a stored
                 // number of 0 means no suffix. For example, "Door_7" is searched as "Door" with
                 // number 8. Only canonical digits count, so "Door_07" is matched literally. N must
@@ -220,7 +220,7 @@ namespace PBZ
                 if (x > 0 && uint.TryParse(value, System.Globalization.NumberStyles.None,
                     System.Globalization.CultureInfo.InvariantCulture, out index) &&
                     index < uint.MaxValue && index.ToString(System.Globalization.CultureInfo.InvariantCulture) == value)
-                    needle(key2.Substring(0, x), index + 1, key2);
+                    needle(objectName.Substring(0, x), index + 1, objectName);
             }
             Func<ulong, string> nameAt = raw =>
             {
@@ -333,33 +333,33 @@ namespace PBZ
                     if (name == null || offset + 2 > name.Length) { unresolved.Add(i); continue; }
                     int head = name[offset] | name[offset + 1] << 8, length = head >> 6;
                     bool wide = (head & 1) != 0;
-                    int bytes2 = length * (wide ? 2 : 1);
-                    if (length < 1 || length > 1023 || offset + 2 + bytes2 > name.Length) { unresolved.Add(i); continue; }
+                    int nameByteCount = length * (wide ? 2 : 1);
+                    if (length < 1 || length > 1023 || offset + 2 + nameByteCount > name.Length) { unresolved.Add(i); continue; }
                     ulong lengthKey = ((ulong)number << 32) | (uint)((length << 1) | (wide ? 1 : 0));
                     List<NameNeedle> exactNeedles;
                     if (!needles.TryGetValue(lengthKey, out exactNeedles)) continue;
-                    string need = null;
+                    string wantedName = null;
                     foreach (var candidate in exactNeedles)
                     {
                         bool exact = true;
                         for (int q = 0; q < candidate.Bytes.Length; q++)
                             if (name[offset + 2 + q] != candidate.Bytes[q]) { exact = false; break; }
-                        if (exact) { need = candidate.Name; break; }
+                        if (exact) { wantedName = candidate.Name; break; }
                     }
-                    if (need == null) continue;
+                    if (wantedName == null) continue;
                     // The header is copied because page buffers are evicted and reused. Valid
                     // later compares words 24 and 32 against this copy.
                     byte[] own = new byte[40];
                     Array.Copy(h, ho, own, 0, 40);
                     long cls = BitConverter.ToInt64(own, 16);
-                    var ctb = Ptr(cls) ? memory.ReadAttached(cls + 24, 8) : null;
-                    if (ctb == null) { unresolved.Add(i); continue; }
-                    string cn = nameAt(BitConverter.ToUInt64(ctb, 0));
-                    if (cn == null) { unresolved.Add(i); continue; }
+                    var classNameId = Ptr(cls) ? memory.ReadAttached(cls + 24, 8) : null;
+                    if (classNameId == null) { unresolved.Add(i); continue; }
+                    string className = nameAt(BitConverter.ToUInt64(classNameId, 0));
+                    if (className == null) { unresolved.Add(i); continue; }
                     // The class name comes from nameAt, so it includes any "_N" suffix.
-                    if (cn != wanted[need]) continue;
-                    found.Add(new Entry { Address = address, Slot = b + s, Chunk = b, Header = own, Name = need,
-                        Class = cls, ClassName = BitConverter.ToUInt64(ctb,0), Index = i, Serial = BitConverter.ToInt32(bytes, s + 16) });
+                    if (className != wanted[wantedName]) continue;
+                    found.Add(new Entry { Address = address, Slot = b + s, Chunk = b, Header = own, Name = wantedName,
+                        Class = cls, ClassName = BitConverter.ToUInt64(classNameId,0), Index = i, Serial = BitConverter.ToInt32(bytes, s + 16) });
                 }
             }
             // This re-checks the whole table after the scan, because the game keeps running during
