@@ -49,7 +49,7 @@ public sealed class MainWindow : Window {
             window.Owner=this;
             // The field is cleared only if it still points at this window, so a late Closed event
             // from an older window cannot drop a newer one.
-            window.Closed+=(sender,event_)=>{if(ReferenceEquals(accessoryWindow,window))accessoryWindow=null;};
+            window.Closed+=(sender,e)=>{if(ReferenceEquals(accessoryWindow,window))accessoryWindow=null;};
             window.Show();
         }catch(Exception error){MessageBox.Show(error.Message,"无法读取饰品",MessageBoxButton.OK,MessageBoxImage.Exclamation);}
     }
@@ -73,7 +73,7 @@ public sealed class MainWindow : Window {
         for(int index=0;index<2;index++){panel.Children.Add(Theme.Label(labels[index],12,Theme.Text));inputs[index]=new System.Windows.Controls.TextBox{Text=values[index],Padding=new Thickness(9),Margin=new Thickness(0,6,0,12),Background=Theme.Panel,Foreground=Theme.Text,BorderBrush=Theme.Line,CaretBrush=Theme.Accent};panel.Children.Add(inputs[index]);}
         panel.Children.Add(new System.Windows.Controls.TextBlock{Text=guard?"开启时沿用当前帧数，点击应用后才改变窗口；关闭功能时恢复原值。":"开启时加成为 0；只修改玩家当前属性，关闭功能时恢复。游戏内实际处决效果待验证。",TextWrapping=TextWrapping.Wrap,Foreground=Theme.Muted,FontSize=11});
         var apply=Theme.Button("应用参数");apply.Margin=new Thickness(0,18,0,0);panel.Children.Add(apply);
-        apply.Click+=(sender,event_)=>{
+        apply.Click+=(sender,e)=>{
             if(OperationBusy)return;
             double first=0,second=0;
             // Parsing uses the invariant culture so only '.' is a decimal point;
@@ -105,7 +105,7 @@ public sealed class MainWindow : Window {
         var input=new System.Windows.Controls.TextBox{Text=current,Padding=new Thickness(9),Margin=new Thickness(0,7,0,14),Background=Theme.Panel,Foreground=Theme.Text,BorderBrush=Theme.Line,CaretBrush=Theme.Accent};panel.Children.Add(input);
         panel.Children.Add(new System.Windows.Controls.TextBlock{Text="当前版本原始值为 150 毫秒。开启时沿用当前值，点击应用后才改变窗口；关闭时恢复开启前的值。",TextWrapping=TextWrapping.Wrap,Foreground=Theme.Muted,FontSize=11});
         var apply=Theme.Button("应用窗口时长");apply.Margin=new Thickness(0,18,0,0);panel.Children.Add(apply);
-        apply.Click+=(sender,event_)=>{
+        apply.Click+=(sender,e)=>{
             if(OperationBusy)return;
             double value;
             // The accepted window is 50 to 1000 ms. Parsing rules match the other dialogs.
